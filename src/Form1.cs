@@ -168,9 +168,8 @@ namespace WindowsFormsApplication1
                     }
                     else
                     {
-                        // Exit only posts the shutdown, so the code below still runs and calls
-                        // Print with no handlers attached.
                         Application.Exit();
+                        return;
                     }
 
                     //Open the content file

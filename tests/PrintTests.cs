@@ -48,7 +48,7 @@ public class PrintTests : IDisposable
         if (cupsServer != null) psi.EnvironmentVariables["CUPS_SERVER"] = cupsServer;
         using (var p = Process.Start(psi))
         {
-            bool ended = p.WaitForExit(20000);
+            bool ended = p.WaitForExit(10000);
             if (!ended) p.Kill();
             Assert.True(ended, "Program.exe did not end");
         }
@@ -80,6 +80,13 @@ public class PrintTests : IDisposable
     public void MissingContentFilePrintsNothing()
     {
         Assert.Empty(Run(null, Config(), Path.Combine(dir, "missing.xml")));
+    }
+
+    [Fact]
+    public void NoValidPrinterEndsWithoutPrinting()
+    {
+        string content = Write("content.xml", "<pages><page><text x='50' y='50' align='left'>None</text></page></pages>");
+        Assert.Empty(Run("127.0.0.1:9", Config(), content));
     }
 
     // Word boxes (xMin, yMin, xMax, yMax) of every word on the printed page, by its text.
