@@ -248,6 +248,7 @@ namespace WindowsFormsApplication1
                     }
 
                     ev.Graphics.DrawString(textStr, lFont, Brushes.Black, mPrintOffsetX + xPos, mPrintOffsetY + yPos, sf);
+                    lFont.Dispose();
                 }
             }
 
