@@ -89,7 +89,7 @@ public class PrintTests : IDisposable
         Assert.Empty(Run("127.0.0.1:9", Config(), content));
     }
 
-    // Word boxes (xMin, yMin, xMax, yMax) of every word on the printed page, by its text.
+    // The box (xMin, yMin, xMax, yMax) of one word in pdftotext's -bbox output.
     static double[] Box(string bbox, string word)
     {
         Match m = Regex.Match(bbox, $"xMin=\"([\\d.]+)\" yMin=\"([\\d.]+)\" xMax=\"([\\d.]+)\" yMax=\"([\\d.]+)\">{word}<");
@@ -117,11 +117,12 @@ public class PrintTests : IDisposable
         Assert.Equal(left[0], right[2], 2.0);
 
         // the offsets move every item by the same amount
-        foreach (string word in new[] { "Lefty", "Bigword", "Middle", "Righty" })
+        double dx = Box(shifted, "Lefty")[0] - left[0], dy = Box(shifted, "Lefty")[1] - left[1];
+        Assert.True(dx > 0 && dy > 0);
+        foreach (string word in new[] { "Bigword", "Middle", "Righty" })
         {
-            Assert.Equal(Box(shifted, "Lefty")[0] - left[0], Box(shifted, word)[0] - Box(plain, word)[0], 1.0);
-            Assert.Equal(Box(shifted, "Lefty")[1] - left[1], Box(shifted, word)[1] - Box(plain, word)[1], 1.0);
+            Assert.Equal(dx, Box(shifted, word)[0] - Box(plain, word)[0], 1.0);
+            Assert.Equal(dy, Box(shifted, word)[1] - Box(plain, word)[1], 1.0);
         }
-        Assert.True(Box(shifted, "Lefty")[0] > left[0] && Box(shifted, "Lefty")[1] > left[1]);
     }
 }
