@@ -22,6 +22,10 @@ public class PrintTests : IDisposable
         return path;
     }
 
+    // A content file of one page a word, each word a left-aligned item at 50, 50.
+    string Content(params string[] words) => Write("content.xml",
+        "<pages>" + string.Concat(words.Select(w => $"<page><text x='50' y='50' align='left'>{w}</text></page>")) + "</pages>");
+
     string Config(int offsetX = 0, int offsetY = 0) => Write("config.xml",
         "<config><printer_name></printer_name><font_name>DejaVu Sans</font_name><font_size>12</font_size>" +
         $"<offset_x>{offsetX}</offset_x><offset_y>{offsetY}</offset_y><page_size><width>827</width><height>1169</height></page_size>" +
@@ -59,8 +63,7 @@ public class PrintTests : IDisposable
     [Fact]
     public void PrintsEachPageAndKeepsTheContent()
     {
-        string content = Write("content.xml", "<pages><page><text x='50' y='50' align='left'>Alpha</text></page>" +
-            "<page><text x='50' y='50' align='left'>Beta</text></page></pages>");
+        string content = Content("Alpha", "Beta");
         string pdf = Assert.Single(Run(null, Config(), content));
         Assert.Contains("Pages:           2", Tool("pdfinfo", pdf));
         Assert.Equal("Alpha", Tool("pdftotext", $"-f 1 -l 1 \"{pdf}\" -").Trim());
@@ -71,7 +74,7 @@ public class PrintTests : IDisposable
     [Fact]
     public void DeleteFlagRemovesTheContentOncePrinted()
     {
-        string content = Write("content.xml", "<pages><page><text x='50' y='50' align='left'>Gone</text></page></pages>");
+        string content = Content("Gone");
         Assert.Single(Run(null, Config(), content, "-d"));
         Assert.False(File.Exists(content));
     }
@@ -85,8 +88,7 @@ public class PrintTests : IDisposable
     [Fact]
     public void NoValidPrinterEndsWithoutPrinting()
     {
-        string content = Write("content.xml", "<pages><page><text x='50' y='50' align='left'>None</text></page></pages>");
-        Assert.Empty(Run("127.0.0.1:9", Config(), content));
+        Assert.Empty(Run("127.0.0.1:9", Config(), Content("None")));
     }
 
     // The box (xMin, yMin, xMax, yMax) of one word in pdftotext's -bbox output.
