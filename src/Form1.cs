@@ -202,7 +202,7 @@ namespace WindowsFormsApplication1
         /// Prints the page at mCurrentPage, then advances it; the print loop continues while
         /// HasMorePages is true. Each call builds a new StringFormat, so alignment starts as Near
         /// for the first text item and then carries over from the previous item on the same page
-        /// whenever an item's align value is none of centre, left or right.
+        /// whenever an item has no align or its value is none of centre, left or right.
         /// </summary>
         private void OnPrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs ev)
         {
@@ -234,15 +234,15 @@ namespace WindowsFormsApplication1
                     lFont = new Font(mFontName, lFontSize, FontStyle.Bold);
 
                     //Set text alignment
-                    if (childNode.Attributes["align"].Value == "centre")
+                    if (childNode.Attributes["align"]?.Value == "centre")
                     {
                         sf.Alignment = StringAlignment.Center;
                     }
-                    else if (childNode.Attributes["align"].Value == "left")
+                    else if (childNode.Attributes["align"]?.Value == "left")
                     {
                         sf.Alignment = StringAlignment.Near;
                     }
-                    else if (childNode.Attributes["align"].Value == "right")
+                    else if (childNode.Attributes["align"]?.Value == "right")
                     {
                         sf.Alignment = StringAlignment.Far;
                     }

@@ -105,7 +105,8 @@ public class PrintTests : IDisposable
             "<text x='300' y='100' align='left'>Lefty</text>" +
             "<text x='300' y='200' align='left' size='24'>Bigword</text>" +
             "<text x='300' y='300' align='centre'>Middle</text>" +
-            "<text x='300' y='400' align='right'>Righty</text></page></pages>");
+            "<text x='300' y='400' align='right'>Righty</text>" +
+            "<text x='300' y='500'>Carried</text></page></pages>");
         string plain = Tool("pdftotext", $"-bbox \"{Assert.Single(Run(null, Config(), content))}\" -");
         string shifted = Tool("pdftotext", $"-bbox \"{Assert.Single(Run(null, Config(40, 70), content))}\" -");
         double[] left = Box(plain, "Lefty"), big = Box(plain, "Bigword"), middle = Box(plain, "Middle"), right = Box(plain, "Righty");
@@ -117,6 +118,8 @@ public class PrintTests : IDisposable
         // left edge, middle and right edge stand at the same x
         Assert.Equal(left[0], (middle[0] + middle[2]) / 2, 2.0);
         Assert.Equal(left[0], right[2], 2.0);
+        // an item with no align keeps the one before it
+        Assert.Equal(left[0], Box(plain, "Carried")[2], 2.0);
 
         // the offsets move every item by the same amount
         double dx = Box(shifted, "Lefty")[0] - left[0], dy = Box(shifted, "Lefty")[1] - left[1];
