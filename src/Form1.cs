@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
@@ -93,11 +94,11 @@ namespace WindowsFormsApplication1
                     XmlNodeList configNodes = configRoot.ChildNodes;
                     string printerName =  configRoot.GetElementsByTagName("printer_name")[0].InnerText;
                     string fontName    =  configRoot.GetElementsByTagName("font_name")[0].InnerText;
-                    float fontSize     =  Convert.ToSingle(configRoot.GetElementsByTagName("font_size")[0].InnerText);
+                    float fontSize     =  Convert.ToSingle(configRoot.GetElementsByTagName("font_size")[0].InnerText, CultureInfo.InvariantCulture);
                     mFontName          =  fontName;
                     mFontSize          =  fontSize;
-                    mPrintOffsetX      =  Convert.ToSingle(configRoot.GetElementsByTagName("offset_x")[0].InnerText);
-                    mPrintOffsetY      =  Convert.ToSingle(configRoot.GetElementsByTagName("offset_y")[0].InnerText);
+                    mPrintOffsetX      =  Convert.ToSingle(configRoot.GetElementsByTagName("offset_x")[0].InnerText, CultureInfo.InvariantCulture);
+                    mPrintOffsetY      =  Convert.ToSingle(configRoot.GetElementsByTagName("offset_y")[0].InnerText, CultureInfo.InvariantCulture);
 
                     //Get the page size values
                     XmlNode pageSizeNode =  mConfigXML.GetElementsByTagName("page_size")[0];
@@ -216,8 +217,8 @@ namespace WindowsFormsApplication1
                     // x and y are required on every text element; a missing one throws while the
                     // page prints. The offsets from the configuration are added to both, shifting
                     // every item by the same amount.
-                    float xPos     = Convert.ToSingle(childNode.Attributes["x"].Value);
-                    float yPos     = Convert.ToSingle(childNode.Attributes["y"].Value);
+                    float xPos     = Convert.ToSingle(childNode.Attributes["x"].Value, CultureInfo.InvariantCulture);
+                    float yPos     = Convert.ToSingle(childNode.Attributes["y"].Value, CultureInfo.InvariantCulture);
                     string textStr = childNode.InnerText;
                     float lFontSize = mFontSize;
                     Font lFont;
@@ -227,7 +228,7 @@ namespace WindowsFormsApplication1
                     {
                         if (attr.Name == "size")
                         {
-                            lFontSize = Convert.ToSingle(attr.Value);
+                            lFontSize = Convert.ToSingle(attr.Value, CultureInfo.InvariantCulture);
                             break;
                         }
                     }
