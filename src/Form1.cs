@@ -252,6 +252,7 @@ namespace WindowsFormsApplication1
                     lFont.Dispose();
                 }
             }
+            sf.Dispose();
 
             // The counter advances only after the page has been drawn, so it holds the index of
             // the next page.
