@@ -91,7 +91,6 @@ namespace WindowsFormsApplication1
                     mConfigXML.XmlResolver = null;
                     mConfigXML.Load(mArguments[0]);
                     XmlElement configRoot = mConfigXML.DocumentElement;
-                    XmlNodeList configNodes = configRoot.ChildNodes;
                     string printerName =  configRoot.GetElementsByTagName("printer_name")[0].InnerText;
                     string fontName    =  configRoot.GetElementsByTagName("font_name")[0].InnerText;
                     float fontSize     =  Convert.ToSingle(configRoot.GetElementsByTagName("font_size")[0].InnerText, CultureInfo.InvariantCulture);
